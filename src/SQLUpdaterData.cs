@@ -111,7 +111,7 @@ namespace JalvaDex.Primitives
             int i = 1;
             foreach(string script in opts.UpgradeScripts)
             {
-                data.Scripts.Add(i.ToString(), script);
+                data.Scripts.Add(i.ToString(), opts.ReadResources(script));
                 i++;
             }
             return data;

@@ -400,7 +400,7 @@ namespace JalvaDex.Primitives
             }
         }
 
-        private string ReadResources(string resource)
+        internal string ReadResources(string resource)
         {
             using (Stream stream = _assembly.GetManifestResourceStream(resource))
             {

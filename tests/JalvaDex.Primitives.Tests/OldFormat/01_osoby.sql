@@ -1,0 +1,3 @@
+CREATE TABLE osoby (id INT PRIMARY KEY, nazwa NVARCHAR(50))
+GO
+INSERT INTO osoby VALUES (1, 'Anna')

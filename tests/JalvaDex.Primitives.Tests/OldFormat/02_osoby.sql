@@ -1,0 +1,1 @@
+INSERT INTO osoby VALUES (2, 'Jan')

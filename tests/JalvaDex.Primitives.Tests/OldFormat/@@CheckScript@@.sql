@@ -1,0 +1,3 @@
+SELECT ''
+GO
+SELECT 'Wymagana wersja 2' FROM wersja WHERE numer < 2
