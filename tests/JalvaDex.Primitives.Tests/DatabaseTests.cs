@@ -41,7 +41,7 @@ namespace JalvaDex.Primitives.Tests
                 return Convert.ToString(command.ExecuteScalar());
         }
 
-        private static string NewDatabase()
+        public static string NewDatabase()
         {
             return "baza_" + Guid.NewGuid().ToString("N");
         }

@@ -1,0 +1,3 @@
+CREATE TABLE klienci (id INT PRIMARY KEY, nazwa NVARCHAR(100))
+GO
+CREATE INDEX ix_klienci_nazwa ON klienci (nazwa)

@@ -1,0 +1,2 @@
+-- Pusty wynik: aktualizacjê mo¿na wykonaæ
+SELECT ''
