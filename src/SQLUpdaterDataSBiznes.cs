@@ -50,46 +50,52 @@ namespace JalvaDex.Primitives
             // A separate AppDomain is created so the loaded updater assembly can be released with
             // AppDomain.Unload once the types have been scanned.
             AppDomain domain = AppDomain.CreateDomain("");
-            domain.SetData("filename", filename);
-            // Loading by AssemblyName makes the domain resolve the file itself; the "filename"
-            // slot set just above is only data and is not used by this method.
-            Assembly assembly = domain.Load(AssemblyName.GetAssemblyName(filename));
-
-            // Próba odczytania typu naszej klasy bazowej SQLUpdaterDataSBiznes
-            Type baseClass = null;
-            // The base type is only looked for when the updater references JalvaDex.Primitives,
-            // because the copy of that library embedded as a resource is the one its classes
-            // derive from.
-            foreach (AssemblyName asm_name in assembly.GetReferencedAssemblies())
+            try
             {
-                if (asm_name.Name == "JalvaDex.Primitives")
+                domain.SetData("filename", filename);
+                // Loading by AssemblyName makes the domain resolve the file itself; the "filename"
+                // slot set just above is only data and is not used by this method.
+                Assembly assembly = domain.Load(AssemblyName.GetAssemblyName(filename));
+
+                // Próba odczytania typu naszej klasy bazowej SQLUpdaterDataSBiznes
+                Type baseClass = null;
+                // The base type is only looked for when the updater references JalvaDex.Primitives,
+                // because the copy of that library embedded as a resource is the one its classes
+                // derive from.
+                foreach (AssemblyName asm_name in assembly.GetReferencedAssemblies())
                 {
-                    using (Stream stream = assembly.GetManifestResourceStream("JalvaDex.JalvaDex.Primitives.dll"))
+                    if (asm_name.Name == "JalvaDex.Primitives")
                     {
-                        if (stream != null)
+                        using (Stream stream = assembly.GetManifestResourceStream("JalvaDex.JalvaDex.Primitives.dll"))
                         {
-                            // A single Read is assumed to fill the whole buffer; a shorter read
-                            // would leave trailing zero bytes and the load would fail.
-                            byte[] buffer = new byte[stream.Length];
-                            stream.Read(buffer, 0, buffer.Length);
-                            Assembly asm = domain.Load(buffer);
-                            // The type is looked up by full name in the embedded copy, because the
-                            // typeof type in this domain is a different Type object from the one
-                            // the updater's classes derive from.
-                            baseClass = asm.GetType(typeof(SQLUpdaterDataSBiznes).FullName);
-                            if (baseClass != null)
+                            if (stream != null)
                             {
-                                foreach (Type type in assembly.GetTypes())
-                                    if (type.BaseType == baseClass || type.IsSubclassOf(baseClass))
-                                        list.Add((SQLUpdaterDataSBiznes)Activator.CreateInstance(type));
+                                // A single Read is assumed to fill the whole buffer; a shorter read
+                                // would leave trailing zero bytes and the load would fail.
+                                byte[] buffer = new byte[stream.Length];
+                                stream.Read(buffer, 0, buffer.Length);
+                                Assembly asm = domain.Load(buffer);
+                                // The type is looked up by full name in the embedded copy, because the
+                                // typeof type in this domain is a different Type object from the one
+                                // the updater's classes derive from.
+                                baseClass = asm.GetType(typeof(SQLUpdaterDataSBiznes).FullName);
+                                if (baseClass != null)
+                                {
+                                    foreach (Type type in assembly.GetTypes())
+                                        if (type.BaseType == baseClass || type.IsSubclassOf(baseClass))
+                                            list.Add((SQLUpdaterDataSBiznes)Activator.CreateInstance(type));
+                                }
                             }
                         }
                     }
                 }
             }
-            // The domain is unloaded even though the instances were created from it, so the
-            // returned objects must not depend on code that lives only in that domain.
-            AppDomain.Unload(domain);
+            finally
+            {
+                // The domain is unloaded even though the instances were created from it, so the
+                // returned objects must not depend on code that lives only in that domain.
+                AppDomain.Unload(domain);
+            }
             return list.ToArray();
         }
 

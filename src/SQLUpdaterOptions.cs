@@ -102,7 +102,7 @@ namespace JalvaDex.Primitives
                 // The compiler path and all references are fixed to the framework v2.0 folder, and
                 // the build fails if that folder is missing.
                 p.StartInfo.FileName = @"C:\Windows\Microsoft.NET\Framework\v2.0.50727\csc.exe";
-                p.StartInfo.Arguments = @" /noconfig /unsafe+ /nowarn:1701,1702 /nostdlib+ /platform:x86 /errorreport:prompt /warn:4 /define:TRACE /errorendlocation /preferreduilang:pl-PL /highentropyva- /reference:C:\Windows\Microsoft.NET\Framework\v2.0.50727\mscorlib.dll /reference:C:\Windows\Microsoft.NET\Framework\v2.0.50727\System.dll /reference:C:\Windows\Microsoft.NET\Framework\v2.0.50727\System.Drawing.dll /reference:C:\Windows\Microsoft.NET\Framework\v2.0.50727\System.Data.dll /reference:C:\Windows\Microsoft.NET\Framework\v2.0.50727\System.Xml.dll /reference:C:\Windows\Microsoft.NET\Framework\v2.0.50727\System.Windows.Forms.dll /debug:pdbonly /filealign:512 /optimize+ /out:" + output + ".exe /target:winexe /utf8output";
+                p.StartInfo.Arguments = @" /noconfig /unsafe+ /nowarn:1701,1702 /nostdlib+ /platform:x86 /errorreport:prompt /warn:4 /define:TRACE /errorendlocation /preferreduilang:pl-PL /highentropyva- /reference:C:\Windows\Microsoft.NET\Framework\v2.0.50727\mscorlib.dll /reference:C:\Windows\Microsoft.NET\Framework\v2.0.50727\System.dll /reference:C:\Windows\Microsoft.NET\Framework\v2.0.50727\System.Drawing.dll /reference:C:\Windows\Microsoft.NET\Framework\v2.0.50727\System.Data.dll /reference:C:\Windows\Microsoft.NET\Framework\v2.0.50727\System.Xml.dll /reference:C:\Windows\Microsoft.NET\Framework\v2.0.50727\System.Windows.Forms.dll /debug:pdbonly /filealign:512 /optimize+ /out:""" + output + @".exe"" /target:winexe /utf8output";
                 foreach (string f in UpgradeScripts)
                 {
                     string fn = Path.GetFileName(f);
@@ -169,11 +169,11 @@ namespace JalvaDex.Primitives
                 p.StartInfo.CreateNoWindow = true;
                 
                 p.Start();
-                // The process is waited on before its output is read; output too large for the
-                // pipe buffer could block both sides.
-                p.WaitForExit();
-               
+                // The output is read to its end before the process is waited on, so that the
+                // compiler never blocks on a full pipe.
                 string messages = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+
                 // The fixed compiler notice is removed so that, on success, the output holds only
                 // the banner lines.
                 messages = messages.Replace("\r\r\n\r\r\nThis compiler is provided as part of the Microsoft (R) .NET Framework, but only supports language versions up to C# 5, which is no longer the latest version. For compilers that support newer versions of the C# programming language, see http://go.microsoft.com/fwlink/?LinkID=533240", "");

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using JalvaDex.Primitives;
 using Xunit;
 
@@ -15,17 +16,25 @@ namespace JalvaDex.Primitives.Tests
 
         private static int RunExample(string folder, string db, string output, out string text)
         {
+            return RunExample(Path.Combine(Root, "stubs"), folder, db, output, out text);
+        }
+
+        private static int RunExample(string workingDirectory, string folder, string db, string output, out string text)
+        {
             ProcessStartInfo info = new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\" \"{2}\" \"{3}\"",
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Example.exe"), DatabaseTests.ConnectionString(db), folder, output));
-            info.WorkingDirectory = Path.Combine(Root, "stubs");
+            info.WorkingDirectory = workingDirectory;
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
             info.RedirectStandardError = true;
             using (Process example = Process.Start(info))
             {
-                text = example.StandardOutput.ReadToEnd() + example.StandardError.ReadToEnd();
-                example.WaitForExit();
-                return example.ExitCode;
+                Task<string> error = example.StandardError.ReadToEndAsync();
+                bool exited = example.WaitForExit(60000);
+                if (!exited)
+                    example.Kill();
+                text = example.StandardOutput.ReadToEnd() + error.Result;
+                return exited ? example.ExitCode : -1;
             }
         }
 
@@ -37,7 +46,7 @@ namespace JalvaDex.Primitives.Tests
         [Fact]
         public void Example_BuildsUpdaterAndUpgradesDatabase()
         {
-            string db = DatabaseTests.NewDatabase(), output = Path.Combine(NewFolder(), "Aktualizacja"), text;
+            string db = DatabaseTests.NewDatabase(), output = Path.Combine(NewFolder(), "Nowa aktualizacja"), text;
             Assert.True(RunExample(Path.Combine(Root, "example", "scripts"), db, output, out text) == 0, text);
 
             Assert.True(SQLUpdaterOptions.IsUpdater(output + ".exe"));
@@ -52,6 +61,20 @@ namespace JalvaDex.Primitives.Tests
             File.WriteAllText(Path.Combine(folder, "01_klienci.sql"), "SELECT 1");
             Assert.NotEqual(0, RunExample(folder, DatabaseTests.NewDatabase(), Path.Combine(folder, "Aktualizacja"), out text));
             Assert.Contains(FileInfo.FILE_NAME_DB_TEST, text);
+        }
+
+        [Fact]
+        public void Example_CompilerWithLongOutputFails()
+        {
+            // A compiler that prints more than a pipe holds, run from a folder of its own
+            string folder = NewFolder(), compiler = Path.Combine(folder, "C:/Windows/Microsoft.NET/Framework/v2.0.50727/csc.exe"), text;
+            Directory.CreateDirectory(Path.GetDirectoryName(compiler));
+            File.WriteAllText(compiler, "#!/bin/sh\nseq 1 20000\n");
+            Process.Start("chmod", "+x \"" + compiler + "\"").WaitForExit();
+            File.Copy(compiler, Path.Combine(folder, @"C:\Windows\Microsoft.NET\Framework\v2.0.50727\csc.exe"));
+
+            Assert.Equal(1, RunExample(folder, Path.Combine(Root, "example", "scripts"), DatabaseTests.NewDatabase(), Path.Combine(folder, "Aktualizacja"), out text));
+            Assert.Contains("19999", text);
         }
     }
 }
