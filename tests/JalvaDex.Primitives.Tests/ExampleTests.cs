@@ -8,7 +8,7 @@ using Xunit;
 namespace JalvaDex.Primitives.Tests
 {
     /// <summary>
-    /// J5 through the example, run with mono from stubs/ (where Compile finds the compiler stand-in).
+    /// Building an updater through the example, run with mono from stubs/ (where Compile finds the compiler stand-in).
     /// </summary>
     public class ExampleTests
     {
