@@ -50,25 +50,23 @@ GO";
                     // stops the whole upgrade.
                     command.CommandTimeout = 300;
                     int s = 0;
-                    // Despite its name this array holds the script texts, not the dictionary keys;
-                    // they run in the order the dictionary enumerates.
-                    string[] Keys = new String[_data.Scripts.Count];
-                    _data.Scripts.Values.CopyTo(Keys, 0);
-                    while (s < Keys.Length)
+                    // The script texts run in the order the dictionary enumerates.
+                    string[] scripts = new String[_data.Scripts.Count];
+                    _data.Scripts.Values.CopyTo(scripts, 0);
+                    while (s < scripts.Length)
                     {
                         Log("------------------------ SCRIPT " + (s + 1) + " GO ------------------------" + Environment.NewLine);
 
-                        string content = Keys[s];
                         int p = 0;
-                        string[] l = SplitScript(content);
-                        foreach (string line in l)
+                        string[] lines = SplitScript(scripts[s]);
+                        foreach (string line in lines)
                         {
                             command.CommandText = line;
                             Log(line + Environment.NewLine + "GO" + Environment.NewLine);
                             command.ExecuteNonQuery();
                             p++;
                             if (handler != null)
-                                handler.Invoke(this, new ProgressChangedEventArgs((100 * s / _data.Scripts.Count) + ((100 * p / _data.Scripts.Count) / l.Length), null));
+                                handler.Invoke(this, new ProgressChangedEventArgs((100 * s / _data.Scripts.Count) + ((100 * p / _data.Scripts.Count) / lines.Length), null));
                         }
                         s++;
                         if (handler != null)
