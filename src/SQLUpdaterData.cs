@@ -79,14 +79,14 @@ namespace JalvaDex.Primitives
 
             // LoadFile loads into the current domain, so the file stays locked until the process
             // ends.
-            Assembly A = Assembly.LoadFile(filename);
-            foreach(Type T in A.GetTypes())
+            Assembly assembly = Assembly.LoadFile(filename);
+            foreach(Type type in assembly.GetTypes())
             {
                 // Only strict subclasses are created, and each needs a public parameterless
                 // constructor or CreateInstance throws.
-                if(T.IsSubclassOf(typeof(SQLUpdaterData)))
+                if(type.IsSubclassOf(typeof(SQLUpdaterData)))
                 {
-                    list.Add((SQLUpdaterData)Activator.CreateInstance(T));
+                    list.Add((SQLUpdaterData)Activator.CreateInstance(type));
                 }
             }
             return list.ToArray();
@@ -138,10 +138,10 @@ namespace JalvaDex.Primitives
             {
                 if (stream == null)
                 {
-                    string msg2 = "Nie znaleziono " + name + " w " + Environment.NewLine;
+                    string msg = "Nie znaleziono " + name + " w " + Environment.NewLine;
                     foreach (string res in assembly.GetManifestResourceNames())
-                        msg2 += res + Environment.NewLine;
-                    throw new Exception(msg2);
+                        msg += res + Environment.NewLine;
+                    throw new Exception(msg);
                 }
 
                 // Relies on one Read filling the buffer for a resource stream of known length.

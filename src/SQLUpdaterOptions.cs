@@ -384,10 +384,10 @@ namespace JalvaDex.Primitives
             {
                 if (stream == null)
                 {
-                    string msg2 = "Nie znaleziono "+name+" w " + Environment.NewLine;
+                    string msg = "Nie znaleziono "+name+" w " + Environment.NewLine;
                     foreach (string res in assembly.GetManifestResourceNames())
-                        msg2 += res + Environment.NewLine;
-                    throw new Exception(msg2);
+                        msg += res + Environment.NewLine;
+                    throw new Exception(msg);
                 }
 
                 byte[] buffer = new byte[stream.Length];
